@@ -251,7 +251,7 @@ namespace BriveNex.DAL
                 if(reader.Read())
                 {
                     retVal.TotalVotos = reader.GetInt32(0);
-                    retVal.TotalPermilagem = reader.GetInt32(1);
+                    retVal.TotalPermilagem = reader.GetDouble(1);
                 }
                 cnn.Close();
             }
