@@ -320,8 +320,8 @@ namespace BriveNex.DAL
         }
 
         /// <summary>
-        /// Replaces the votes stored for one agenda item with the given list. Any failure is
-        /// swallowed, so rows already inserted stay and the call gives no sign of it.
+        /// Replaces the votes stored for one agenda item with the given list, in one transaction:
+        /// a failure leaves the stored votes as they were and is thrown to the caller.
         /// </summary>
         public void saveVotacao(List<Votacao> votacaoActual)
         {
@@ -334,7 +334,8 @@ namespace BriveNex.DAL
                             "VALUES (?, ?, ?, ?, ?, ?, ?, ?)";
                 
                 cnn.Open();
-                OdbcCommand command = new OdbcCommand(sql, cnn);
+                OdbcTransaction transaction = cnn.BeginTransaction();
+                OdbcCommand command = new OdbcCommand(sql, cnn, transaction);
 
                 bool removeDone = false;
                 // The delete uses the keys of the first vote, so every vote in the list is
@@ -359,7 +360,7 @@ namespace BriveNex.DAL
                         command.ExecuteNonQuery();
                         removeDone = true;
                     }
-                    OdbcCommand commandInsert = new OdbcCommand(sqlInsert, cnn);
+                    OdbcCommand commandInsert = new OdbcCommand(sqlInsert, cnn, transaction);
                     commandInsert.Parameters.AddWithValue("?", vot.CodCondominio);
                     commandInsert.Parameters.AddWithValue("?", vot.CodAssembleia);
                     commandInsert.Parameters.AddWithValue("?", vot.PontoTrabalho);
@@ -372,14 +373,17 @@ namespace BriveNex.DAL
                     commandInsert.Parameters.AddWithValue("?", vot.Permilagem);
                     commandInsert.ExecuteNonQuery();
                 }
+                transaction.Commit();
                 cnn.Close();
             }
             catch (Exception ex)
             {
+                // Closing the connection rolls back the uncommitted delete and inserts.
                 if (cnn.State != ConnectionState.Closed)
                 {
                     cnn.Close();
                 }
+                throw;
             }
         }
 

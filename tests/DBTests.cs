@@ -154,12 +154,18 @@ namespace BriveNex.Tests
         }
 
         [Fact]
-        public void SavingReplacesTheItemsVotesAndAnEmptyListKeepsThem()
+        public void SavingReplacesTheItemsVotesAnEmptyListKeepsThemAndAFailedSaveKeepsThem()
         {
             db.saveVotacao(new List<Votacao> { Vote(1, "TST-A", TipoVotacao.Favor), Vote(1, "TST-B", TipoVotacao.Contra) });
             db.saveVotacao(new List<Votacao> { Vote(1, "TST-A", TipoVotacao.Abstencao) });
             db.saveVotacao(new List<Votacao>());
 
+            Assert.Equal("TST-A:Abstencao", Votes(1));
+
+            // A name longer than its column can't be stored: the call fails and the stored votes stay.
+            Votacao tooLong = Vote(1, "TST-B", TipoVotacao.Favor);
+            tooLong.Nome = new String('x', 101);
+            Assert.ThrowsAny<Exception>(() => db.saveVotacao(new List<Votacao> { Vote(1, "TST-A", TipoVotacao.Contra), tooLong }));
             Assert.Equal("TST-A:Abstencao", Votes(1));
         }
 
