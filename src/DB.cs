@@ -229,7 +229,6 @@ namespace BriveNex.DAL
         public QuorumInfo retrieveTotaisQuorum(String codCondominio)
         {
             QuorumInfo retVal = new QuorumInfo();
-            List<PresencaFraccao> presencaAssembleia = new List<PresencaFraccao>();
             OdbcConnection cnn = new OdbcConnection(cnnString);
 
             try
